@@ -25,7 +25,7 @@ namespace Updater___Installer
 
         static string TempDir = Path.GetTempPath();
         string LatestVersionPath = Path.Combine(SpecificAppdata, "LatestVersion.zip");
-        string DownloadLink = "http://cdn.valvitor.example/SceneFlow/LatestVersionApp.zcf";
+        string DownloadLink = "https://cdn.valvitor.example/SceneFlow/LatestVersionApp.zcf";
         private DispatcherTimer Animation;
         private double TransAngle = 0;
         private string state;
