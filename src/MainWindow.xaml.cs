@@ -168,11 +168,9 @@ namespace Updater___Installer
             runGroup.SetValue("Scene Flow", AppExe);
 
             string appName = "Scene Flow";
-            string installLocation = AppLocation;
             string Displayicon = Path.Combine(AppLocation, "turquoise.ico");
-            string uninstallString = UninstallExeLocation;
 
-            RegisterControlPanelProgram(appName, installLocation, Displayicon, uninstallString);
+            RegisterControlPanelProgram(appName, AppLocation, Displayicon, UninstallExeLocation);
 
             InstallProgressBar.Value = 100;
             LogToTextBlock("Install Complete");
